@@ -179,7 +179,7 @@ namespace PC_ALTADOR
                 string RowMessage;
 
                 string[] logStrAll;
-                logStrAll = File.ReadAllLines(mainWindow.FactoryLogFilePath);
+                logStrAll = File.Exists(mainWindow.FactoryLogFilePath) ? File.ReadAllLines(mainWindow.FactoryLogFilePath) : new string[0];
                 string referenceDate = (MainWindow.version >= 2.35) ? "2024-04-27" : MainWindow.month + "-" + MainWindow.day + "-" + MainWindow.year;
                 bool found = false;
                 // From version 2.35 the date is in field 1 of a log row. Before that it is in
@@ -263,6 +263,27 @@ namespace PC_ALTADOR
             APLabelGrid CrylicLabel = new APLabelGrid(mainWindow, this);
             fileLabel = $@"{AppPath}\DCLabel.csv";
             CrylicLabel.Show(fileLabel);
+            // The factory record lets the duplicate check above find this instrument next time.
+            AppendNewFactoryRecord(txtSAPCode.Text);
+        }
+
+        /// <summary>
+        /// Writes the DC label file that APLabelGrid shows, one name;value line each.
+        /// </summary>
+        private void CreateDCLabel(string path)
+        {
+            File.WriteAllLines(path, new[]
+            {
+                "SAP code;" + txtSAPCode.Text,
+                "Product;" + txtProductName.Text,
+                "Serial number;" + mainWindow.Scale.SerialNumber.ToString("0000000000"),
+                "Type;" + mainWindow.Scale.Type,
+                "Definition;" + mainWindow.Scale.DefinitionString,
+                "Geo code;" + geoCode,
+                "g;" + geoForce,
+                "Country;" + comboCountry.Text,
+                "Postal code;" + txtPostalCode.Text
+            });
         }
 
         private void DC_Cancel_Click(object sender, RoutedEventArgs e)
@@ -503,7 +524,7 @@ namespace PC_ALTADOR
                     w.Write(model + ";");
                     w.Write(";");
                 }
-                w.Write(mainWindow.Scale.SerialNumber + ";");
+                w.Write(mainWindow.Scale.SerialNumber.ToString("0000000000") + ";");
                 w.Write(mainWindow.Scale.Type + ";");
                 w.Write(mainWindow.Scale.FirmwareVersion + ";");
                 w.Write(mainWindow.Scale.WiFiBoardType + ";");
@@ -532,7 +553,7 @@ namespace PC_ALTADOR
                 w.WriteLine();
             }
         }
-        private void PrintAdjustLabel()
+        internal void PrintAdjustLabel()
         {
             var btApp = new BarTender.Application();
             BarTender.IBtFormat btFormat;

@@ -555,7 +555,6 @@ namespace PC_ALTADOR
         }
 
 
-        private string dC_Path;
         public string DC_Path
         {
             get { return dC_Path; }
@@ -567,7 +566,6 @@ namespace PC_ALTADOR
             }
         }
 
-        private bool show_QRcode;
         public bool Show_QRcode
         {
             get { return show_QRcode; }
@@ -586,7 +584,6 @@ namespace PC_ALTADOR
             }
         }
 
-        private bool sw_SendKeys;
         public bool Sw_SendKeys
         {
             get { return sw_SendKeys; }
@@ -598,7 +595,6 @@ namespace PC_ALTADOR
             }
         }
 
-        private int rb_Suffix;
         public int Rb_Suffix
         {
             get { return rb_Suffix; }
@@ -627,7 +623,6 @@ namespace PC_ALTADOR
         }
 
 
-        private bool explore_COM;
         public bool Explore_COM
         {
             get { return explore_COM; }
@@ -639,7 +634,6 @@ namespace PC_ALTADOR
             }
         }
 
-        private bool explore_NET;
         public bool Explore_NET
         {
             get { return explore_NET; }
@@ -652,7 +646,6 @@ namespace PC_ALTADOR
         }
 
 
-        private int remote_UDP;
         public int Remote_UDP
         {
             get { return remote_UDP; }
@@ -664,7 +657,6 @@ namespace PC_ALTADOR
             }
         }
 
-        private int local_UDP;
         public int Local_UDP
         {
             get { return local_UDP; }
@@ -676,7 +668,6 @@ namespace PC_ALTADOR
             }
         }
 
-        private string logFilePath;
         public string LogFilePath
         {
             get { return logFilePath; }
@@ -691,7 +682,6 @@ namespace PC_ALTADOR
         /// <summary>
         /// Unlike the other paths, this one is kept in memory only and is never saved to settings.
         /// </summary>
-        private string factoryLogFilePath;
         public string FactoryLogFilePath
         {
             get { return factoryLogFilePath; }
@@ -701,7 +691,6 @@ namespace PC_ALTADOR
             }
         }
 
-        private bool autoLog;
         public bool AutoLog
         {
             get { return autoLog; }
@@ -714,7 +703,6 @@ namespace PC_ALTADOR
             }
         }
 
-        private double minStabTime;
         public double MinStabTime
         {
             get { return minStabTime; }
@@ -734,7 +722,6 @@ namespace PC_ALTADOR
         //--------------------------------------------------------------
 
 
-        private bool dataLogger;
         /// <summary>
         /// Switching the logger on starts DataLoggerTimer with the current interval. Switching it
         /// off stops the timer but does not reset the counts.
@@ -768,7 +755,6 @@ namespace PC_ALTADOR
             }
         }
 
-        private double timeLapse;
         public double TimeLapse
         {
             get { return timeLapse; }
@@ -811,7 +797,6 @@ namespace PC_ALTADOR
 
         //--------------------------------------------------------------
 
-        private bool forceUnload;
         public bool ForceUnload
         {
             get { return forceUnload; }
@@ -824,7 +809,6 @@ namespace PC_ALTADOR
             }
         }
 
-        private double minWeight;
         public double MinWeight
         {
             get { return minWeight; }
@@ -837,7 +821,6 @@ namespace PC_ALTADOR
             }
         }
 
-        private bool soundSw;
         public bool SoundSw
         {
             get { return soundSw; }
@@ -962,7 +945,6 @@ namespace PC_ALTADOR
         }
 
 
-        private double whiteOutVisibility;
         public double WhiteOutVisibility
         {
             get { return whiteOutVisibility; }

@@ -19,6 +19,9 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Linq;
+using System.IO;
+using System.Collections.ObjectModel;
+using System.Threading.Tasks;
 using System.ComponentModel.Design;
 using System.Runtime.InteropServices;
 using System.Windows.Automation.Provider;
@@ -76,221 +79,6 @@ namespace PC_ALTADOR {
             public Point startPoint;
             #endregion
 
-        #region Controls
-            internal Button Connect;
-            internal StackPanel _Connect;
-            internal Button Settings;
-            internal StackPanel _Settings;
-            internal Button Help;
-            internal Viewbox MainView;
-            internal Grid MainGrid;
-            internal Canvas Display;
-            internal StackPanel Leds;
-            internal Label Flag_Stab;
-            internal Label Flag_Tare;
-            internal Image TareImage;
-            internal Label Flag_Zero;
-            internal Label Flag_Net;
-            internal Label Weight;
-            internal Image HR_on;
-            internal Image Flag_R1;
-            internal Image Flag_R2;
-            internal Canvas Button_pannel;
-            internal Button Tare_command;
-            internal Button PresetTare_command;
-            internal Button Print_command;
-            internal Button Zero_command;
-            internal Button HR_command;
-            internal Button Hold_mode;
-            internal Button BN_command;
-            internal Button Altador_setup;
-            internal Image ErrorIcon;
-            internal ProgressRing SelScale;
-            internal TextBox QR_msg;
-            internal TextBox Progress_count;
-            internal MetroTabControl tabAPPSettings;
-            internal MetroTabItem LogSettings;
-            internal TextBox txtLogFile;
-            internal Button BrowseFile;
-            internal ToggleSwitch AutoLog_sw;
-            internal TextBox txtStabilityTime;
-            internal ToggleSwitch Unload_sw;
-            internal TextBox txtMinWeight;
-            internal ToggleSwitch Sound_sw;
-            internal ToggleSwitch DataLogger_sw;
-            internal TextBox txtTimeLapse;
-            internal ToggleSwitch QR_sw;
-            internal ToggleSwitch SendKeys_sw;
-            internal RadioButton radioButton1;
-            internal RadioButton radioButton2;
-            internal RadioButton radioButton3;
-            internal Button SaveCurrentConnection;
-            internal ToggleSwitch COM_sw;
-            internal ToggleSwitch NET_sw;
-            internal TextBox txtUDP;
-            internal TextBox txtLocalUDP;
-            internal Label lblScanPort;
-            internal TextBox txtScanPort;
-            internal Label lblPrinterName;
-            internal TextBox txtPrinterName;
-            internal Label lblDC_Path;
-            internal TextBox txtDC_Path;
-            internal Button DC_Browser;
-            internal Button Program_Hash;
-            internal Label pHash;
-            internal MetroTabControl tabALTADORSettings;
-            internal TextBox txtName;
-            internal TextBox txtSerial;
-            internal TextBox txtId;
-            internal TextBox txtType;
-            internal TextBox txtVersion;
-            internal TextBox txtWifi;
-            internal ToggleSwitch Seal_sw;
-            internal Label lblHash;
-            internal TextBox txtHash;
-            internal Label IntVersion;
-            internal TextBox txtVersionInternal;
-            internal ToggleSwitch InitZero_sw;
-            internal NumericUpDown IZSR_Ud;
-            internal ToggleSwitch ZeroTracking_sw;
-            internal NumericUpDown ZeroTracking_Ud;
-            internal ToggleSwitch AutoTare_sw;
-            internal ToggleSwitch TareStab_sw;
-            internal ToggleSwitch TareMode_sw;
-            internal NumericUpDown Filter_Ud;
-            internal ToggleSwitch Animal_sw;
-            internal ToggleSwitch Motion_sw;
-            internal TextBox txtEstRange;
-            internal TextBox txtRate;
-            internal ToggleSwitch SPS_sw;
-            internal TextBox txtCOM;
-            internal ComboBox comboBaud;
-            internal MetroTabItem ScaleDefTab;
-            internal ToggleSwitch Negative_sw;
-            internal ComboBox comboUnit;
-            internal TextBox txtDec;
-            internal ComboBox comboRange;
-            internal Label lblR1;
-            internal TextBox txtMax;
-            internal ComboBox comboEsc;
-            internal Label lblR2;
-            internal TextBox txtMax2;
-            internal ComboBox comboEsc2;
-            internal Label SPAN_lbl;
-            internal ToggleSwitch SPAN_sw;
-            internal TextBox txtInitZero;
-            internal Button AdjustZero;
-            internal TextBox txtSlope;
-            internal Button AdjustSpan;
-            internal NumericUpDown Adjust_UD;
-            internal TextBox txtctsesc;
-            internal TextBox txtVesc;
-            internal TextBox txtVInput;
-            internal TextBox txtadc;
-            internal TextBox txtgeoadj;
-            public TextBox txtgeoloc;
-            internal Button PostalCode;
-            internal Button PrintAdjLabel;
-            internal Button SaveAdjust;
-            internal Button ResetScale;
-            internal Button RestoreAdjust;
-            internal Button RestoreSettings;
-            internal MetroTabItem LinAdjust;
-            internal ToggleSwitch Lin_sw;
-            internal Button Lin0;
-            internal TextBox txt_lin00;
-            internal TextBox txt_lin01;
-            internal Button Lin1;
-            internal TextBox txt_lin10;
-            internal TextBox txt_lin11;
-            internal Button Lin2;
-            internal TextBox txt_lin20;
-            internal TextBox txt_lin21;
-            internal MetroTabItem PowerAlarmTab;
-            internal TextBox txtVin;
-            internal TextBox txtVinVolt;
-            internal TextBox txtVinMin;
-            internal TextBox txtVinMinVolt;
-            internal TextBox txtVinMax;
-            internal TextBox txtVinMaxVolt;
-            internal TextBox txtVoutMin;
-            internal TextBox txtVoutMinVolt;
-            internal TextBox txtVoutMax;
-            internal TextBox txtVoutMaxVolt;
-            internal TextBox txtTemp;
-            internal ToggleSwitch TempComp_sw;
-            internal TextBox TempCorrec;
-            internal TextBox poliA;
-            internal TextBox poliB;
-            internal TextBox poliC;
-            internal ToggleSwitch BullMode_sw;
-            internal MetroTabItem NetWiFiAP;
-            internal TextBox txtAPSSID;
-            internal TextBox txtAPPSW;
-            internal TextBox txtAPIP;
-            internal ToggleSwitch W_AP_sw;
-            internal Button SaveSettingsAP;
-            internal TextBox txtTCP;
-            internal TextBox txtUDPR;
-            internal TextBox txtUDPL;
-            internal MetroTabItem NetWiFiSTA;
-            internal TextBox txtSTASSID;
-            internal TextBox txtSTAPSW;
-            internal TextBox txtSTAIP;
-            internal Label lblSTAMask;
-            internal TextBox txtSTAMask;
-            internal Label lblSTAGateway;
-            internal TextBox txtSTAGateway;
-            internal ToggleSwitch STADHCP_sw;
-            internal Button SaveSettings;
-            internal TextBox txtTCPS;
-            internal TextBox txtUDPRS;
-            internal TextBox txtUDPLS;
-            internal MetroTabItem Network;
-            internal TextBox txtIP;
-            internal Label lblMask;
-            internal TextBox txtMask;
-            internal Label lblGateway;
-            internal TextBox txtGateway;
-            internal ToggleSwitch DHCP_sw;
-            internal Button SaveNetSettings;
-            internal TextBox txtNetUDPRS;
-            internal TextBox txtNetUDPLS;
-            internal MetroTabItem LTE;
-            internal TextBox txtAPN;
-            internal TextBox txtSRV;
-            internal TextBox txtURL;
-            internal Label QrImage;
-            internal Image QrCodeImage;
-            internal ListView AltadorList;
-            internal Button ViewLogButton;
-            internal Grid WeighingLog;
-            internal Button WeighingRecordSettings;
-            internal TextBox txtCountW;
-            internal TextBox txtTotalW;
-            internal Button ResetTotal;
-            internal Label lbltxtField_1;
-            internal TextBox txtField_1;
-            internal Label lbltxtField_2;
-            internal TextBox txtField_2;
-            internal Label lbltxtField_3;
-            internal TextBox txtField_3;
-            internal ListView WeighingList;
-            internal GridView WeighingListGrid;
-            internal GridViewColumn TimestampColumn;
-            internal System.Windows.Controls.Primitives.StatusBar StatusBar;
-            internal Button Unlock;
-            internal Image lockicon;
-            internal TextBlock Model;
-            internal TextBlock Serial;
-            internal TextBlock TC_Number;
-            internal Image OimlClass;
-            internal TextBlock Scale_Def;
-            internal CustomValidationPopup MetroPopUpAbout;
-            internal StackPanel sp_about;
-            internal StackPanel sp_about_h;
-            internal Button AbouPopUpClose;
-        #endregion
        //Windows API to get focus window
             [DllImport("user32.dll")]
                 public static extern IntPtr GetForegroundWindow();
@@ -308,6 +96,112 @@ namespace PC_ALTADOR {
             public List<ALTADOR> AvailableXTREMS { get; set; }
         //Window to manage GeoAdjust  
             private Window GeoAdj;
+        //Scale behind Scale, the division values of comboEsc and comboEsc2 in their order, the weighing list
+            private ALTADOR scale;
+            private readonly int[] esc = { 1, 2, 5, 10, 20, 50 };
+            private DispatcherTimer DataLoggerTimer;
+            public ObservableCollection<WeighingRecord> Weighing_List { get; } = new ObservableCollection<WeighingRecord>();
+            public string SAP_Code { get; set; } = "";
+            public string SAP_Name { get; set; } = "";
+        //Program version; before 2.35 GeoAdjust compares log rows with this month, day and year
+            public static double version = 2.35;
+            public static string month = "04", day = "27", year = "2024";
+
+            public MainWindow()
+            {
+                scale = new ALTADOR();
+                InitializeComponent();
+                AvailableXTREMS = new List<ALTADOR>();
+                DataLoggerTimer = new DispatcherTimer();
+                DataLoggerTimer.Tick += DataLoggerTimer_Tick;
+                Field_1_Lbl = "Field 1";
+                Field_2_Lbl = "Field 2";
+                Field_3_Lbl = "Field 3";
+
+                // Each setter saves the settings again, as their comment says. TimeLapse goes
+                // before DataLogger, which starts the timer with it.
+                Properties.Settings settings = Properties.Settings.Default;
+                ScannerPort = settings.ScannerPort;
+                PrinterName = settings.PrinterName;
+                DC_Path = settings.DC_Path;
+                Show_QRcode = settings.ShowQR;
+                Sw_SendKeys = settings.SendKeys;
+                Rb_Suffix = settings.Suffix;
+                Explore_COM = settings.ExploreCom;
+                Explore_NET = settings.ExploreNET;
+                Remote_UDP = settings.UDPremoteport;
+                Local_UDP = settings.UDPlocalport;
+                LogFilePath = settings.LogFileDefault;
+                AutoLog = settings.Auto_Log;
+                MinStabTime = settings.Min_Stab_Time;
+                TimeLapse = settings.Time_Lapse;
+                DataLogger = settings.Data_Logger;
+                ForceUnload = settings.Force_Unload;
+                MinWeight = settings.Min_Weight;
+                SoundSw = settings.Sound_Sw;
+                AutoCom = settings.AutoCom;
+                AutoBaudRate = settings.AutoBaudRate;
+                AutoIP = settings.AutoIP;
+                AutoIPremote = settings.AutoIPremote;
+                AutoIPlocal = settings.AutoIPlocal;
+
+                // AppendNewRecord is retried until it succeeds, so the log folders must exist.
+                Directory.CreateDirectory(Path.GetDirectoryName(LogFilePath));
+                Directory.CreateDirectory(Path.GetDirectoryName(FactoryLogFilePath));
+                ProgramHash = ExecutingHash.GetFileHash();
+                LockUserSettings = true;
+                DataContext = this;
+                if (!string.IsNullOrEmpty(AutoCom) || !string.IsNullOrEmpty(AutoIP))
+                {
+                    Loaded += (s, e) => Connect_Click(this, e);
+                }
+            }
+
+            public double Count_W
+            {
+                get { return count_W; }
+                set { count_W = value; OnPropertyChanged("Count_W"); }
+            }
+            public double Total_W
+            {
+                get { return total_W; }
+                set { total_W = value; OnPropertyChanged("Total_W"); }
+            }
+            public string Field_1
+            {
+                get { return field_1; }
+                set { field_1 = value; OnPropertyChanged("Field_1"); }
+            }
+            public string Field_2
+            {
+                get { return field_2; }
+                set { field_2 = value; OnPropertyChanged("Field_2"); }
+            }
+            public string Field_3
+            {
+                get { return field_3; }
+                set { field_3 = value; OnPropertyChanged("Field_3"); }
+            }
+            public string Field_1_Lbl
+            {
+                get { return field_1_Lbl; }
+                set { field_1_Lbl = value; OnPropertyChanged("Field_1_Lbl"); }
+            }
+            public string Field_2_Lbl
+            {
+                get { return field_2_Lbl; }
+                set { field_2_Lbl = value; OnPropertyChanged("Field_2_Lbl"); }
+            }
+            public string Field_3_Lbl
+            {
+                get { return field_3_Lbl; }
+                set { field_3_Lbl = value; OnPropertyChanged("Field_3_Lbl"); }
+            }
+
+            protected void OnPropertyChanged(string propertyName)
+            {
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+            }
                 #region FUNCTIONS  
                     /// <summary>
                     /// Update the visual. When a new weight in HR arrives to the program.
@@ -644,6 +538,127 @@ namespace PC_ALTADOR {
                 }
                 // Cleared after either path so that a later print request can be handled.
                 Scale.printing = false;
+            }
+
+            /// <summary>
+            /// The Print key does what the scale's print key does.
+            /// </summary>
+            private void Print_command_Click(object sender, RoutedEventArgs e)
+            {
+                Scale_Print(sender, e);
+            }
+
+            /// <summary>
+            /// Puts the log button back as the view shows it once a record has been shown on it.
+            /// </summary>
+            private void Tmc_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
+            {
+                ((System.Timers.Timer)sender).Dispose();
+                Dispatcher.Invoke(() =>
+                {
+                    ViewLogButton.ClearValue(BackgroundProperty);
+                    ViewLogButton.Content = "LOG";
+                });
+            }
+
+            private void Scale_ConnectProgress(object sender, EventArgs e)
+            {
+                pr++;
+                Dispatcher.Invoke(() => Progress_count.Text = pr.ToString());
+            }
+
+            /// <summary>
+            /// The scale restarted and its definition was read again: the combos and bindings follow it.
+            /// </summary>
+            private void Scale_Recallscaledef(object sender, EventArgs e)
+            {
+                Dispatcher.Invoke(() =>
+                {
+                    comboBaud.SelectedIndex = Scale.BaudRateCode;
+                    comboRange.SelectedIndex = Scale.RangeModeCode;
+                    comboUnit.SelectedIndex = Scale.W_UnitCode - 1;
+                    comboEsc.SelectedIndex = comboEsc.Items.IndexOf(comboEsc.Items.OfType<ComboBoxItem>().FirstOrDefault(x => x.Content.ToString() == Scale.CurEsc.ToString()));
+                    comboEsc2.SelectedIndex = comboEsc2.Items.IndexOf(comboEsc2.Items.OfType<ComboBoxItem>().FirstOrDefault(x => x.Content.ToString() == Scale.E2.ToString()));
+                    DataContext = null;
+                    DataContext = this;
+                });
+            }
+
+            /// <summary>
+            /// Connects to the saved default connection, or lists the scales that answer on the COM
+            /// ports and the network; choosing one in AltadorList connects to it.
+            /// </summary>
+            private async void Connect_Click(object sender, RoutedEventArgs e)
+            {
+                Scale.Dispose();
+                foreach (ALTADOR S in AvailableXTREMS) { S.Dispose(); }
+                AvailableXTREMS.Clear();
+                AltadorList.ItemsSource = null;
+                bool saved = !string.IsNullOrEmpty(AutoCom) || !string.IsNullOrEmpty(AutoIP);
+                if (!string.IsNullOrEmpty(AutoCom))
+                {
+                    AvailableXTREMS.Add(new ALTADOR(AutoCom, AutoBaudRate));
+                }
+                else if (!string.IsNullOrEmpty(AutoIP))
+                {
+                    AvailableXTREMS.Add(new ALTADOR(AutoIP, AutoIPremote, AutoIPlocal));
+                }
+                else
+                {
+                    bool com = Explore_COM, net = Explore_NET;
+                    int remote = Remote_UDP, local = Local_UDP;
+                    string ip = Properties.Settings.Default.ExploreIP;
+                    SelScale.IsActive = true;
+                    AvailableXTREMS = await Task.Run(() =>
+                    {
+                        List<ALTADOR> found = com ? ALTADOR.ExploreSerial(SerialPort.GetPortNames()) : new List<ALTADOR>();
+                        if (net) { found.AddRange(ALTADOR.ExploreUdp(ip, remote, local)); }
+                        return found;
+                    });
+                    SelScale.IsActive = false;
+                }
+                if (AvailableXTREMS.Count == 0)
+                {
+                    ShowMessage("", "No ALTADOR scale answered.");
+                    return;
+                }
+                // A copy, so that clearing AvailableXTREMS on selection leaves the list view alone.
+                AltadorList.ItemsSource = AvailableXTREMS.ToList();
+                AltadorList.Visibility = Visibility.Visible;
+                if (saved) { AltadorList.SelectedIndex = 0; }
+            }
+
+            private void ShowOrHide(UIElement element)
+            {
+                element.Visibility = element.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible;
+            }
+
+            private void Settings_Click(object sender, RoutedEventArgs e) { ShowOrHide(tabAPPSettings); }
+
+            private void Altador_setup_Click(object sender, RoutedEventArgs e) { ShowOrHide(tabALTADORSettings); }
+
+            private void ViewLogButton_Click(object sender, RoutedEventArgs e) { ShowOrHide(WeighingLog); }
+
+            private void Help_Click(object sender, RoutedEventArgs e) { MetroPopUpAbout.IsOpen = true; }
+
+            private void AbouPopUpClose_Click(object sender, RoutedEventArgs e) { MetroPopUpAbout.IsOpen = false; }
+
+            private void ResetTotal_Click(object sender, RoutedEventArgs e)
+            {
+                Count_W = 0;
+                Total_W = 0;
+            }
+
+            private void PostalCode_Click(object sender, RoutedEventArgs e)
+            {
+                if (GeoAdj == null) { GeoAdj = new GeoAdjust(this) { Owner = this }; }
+                GeoAdj.Show();
+            }
+
+            private void PrintAdjLabel_Click(object sender, RoutedEventArgs e)
+            {
+                if (GeoAdj == null) { GeoAdj = new GeoAdjust(this) { Owner = this }; }
+                ((GeoAdjust)GeoAdj).PrintAdjustLabel();
             }
 
         private void DataLoggerTimer_Tick(object sender, EventArgs e)
