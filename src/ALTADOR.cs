@@ -10,6 +10,7 @@ using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Timer = System.Timers.Timer;
 
 namespace PC_ALTADOR
@@ -17,13 +18,12 @@ namespace PC_ALTADOR
     /// <summary>
     /// Connector of one ALTADOR scale over a serial port or UDP. Every parameter property reads the
     /// value last read from the scale; setting one while a link is set up writes it to the scale,
-    /// and a refused or unanswered write keeps the old value. Its own receive thread and timers
-    /// raise the events.
+    /// and a refused or unanswered write keeps the old value. The events come on threads of its own.
     /// </summary>
     public class ALTADOR : INotifyPropertyChanged, IDisposable
     {
         #region Variables
-        public static readonly int[] BaudRates = { 9600, 19200, 38400, 57600, 115200 };
+        private static readonly int[] baudRates = { 9600, 19200, 38400, 57600, 115200 };
         private static readonly string[] units = { "", "g ", "kg", "t ", "lb" };
         private static readonly string[] rangeModes = { "Single range", "2 ranges", "2 intervals" };
         // Each parameter property and its number, in the order GetScaleDef reads them.
@@ -59,6 +59,9 @@ namespace PC_ALTADOR
         private readonly Timer watchdog = new Timer(2000);
         private readonly Timer poller = new Timer(200) { AutoReset = false };
         private UdpClient udpClient;
+        // Weight frames are taken in order off the receive thread, so a handler that waits for the
+        // window never holds up the answers that the window may be waiting for.
+        private Task weightFrames = Task.CompletedTask;
         private DateTime lastFrame;
         private DateTime? stableSince;
         private bool silent, stableRaised;
@@ -198,7 +201,7 @@ namespace PC_ALTADOR
             try
             {
                 string data = frame.Substring(11, Convert.ToInt32(frame.Substring(9, 2), 16));
-                if (frame[4] == 'd' || frame[4] == 'p') { OnWeight(data, frame[4] == 'p'); }
+                if (frame[4] == 'd' || frame[4] == 'p') { weightFrames = weightFrames.ContinueWith(_ => OnWeight(data, frame[4] == 'p')); }
                 else { answers.Add(new Answer { Cmd = frame[4], Code = frame.Substring(5, 4), Data = data, From = from }); }
             }
             catch (Exception)
@@ -341,7 +344,7 @@ namespace PC_ALTADOR
                 string answer = null;
                 for (int i = 0; i < 3 && answer == null; i++) { answer = Ask(Frame('W', codes[name].ToString("X4"), text), 200); }
                 if (answer != "A") { Notify(name); return; }
-                if (name == "BaudRateCode" && !Udp) { ComPort.BaudRate = BaudRates[(int)value]; }
+                if (name == "BaudRateCode" && !Udp) { ComPort.BaudRate = baudRates[(int)value]; }
             }
             Store(name, text);
             if (name == "Name") { NameChanged?.Invoke(this, EventArgs.Empty); }
@@ -481,13 +484,13 @@ namespace PC_ALTADOR
         #endregion
 
         #region Exploring
-        /// <summary>The scales that answer on the given serial ports, trying each rate of BaudRates.</summary>
+        /// <summary>The scales that answer on the given serial ports, trying each rate of baudRates.</summary>
         public static List<ALTADOR> ExploreSerial(IEnumerable<string> portNames)
         {
             var found = new List<ALTADOR>();
             foreach (string portName in portNames)
             {
-                foreach (int baudRate in BaudRates)
+                foreach (int baudRate in baudRates)
                 {
                     var scale = new ALTADOR(portName, baudRate);
                     try

@@ -292,7 +292,7 @@ namespace PC_ALTADOR
         private void RestoreAdjust_Click(object sender, RoutedEventArgs e)
         {
 
-            string[] w_unit = new string[] { "", "g ", "kg", "t", "lb" };
+            string[] w_unit = new string[] { "", "g ", "kg", "t ", "lb" };
             string[] rangeMode = new string[] { "Single range", "2 ranges", "2 intervals" };
 
             string fileName = AppPath + "\\" + Scale.SerialNumber + ".adj";

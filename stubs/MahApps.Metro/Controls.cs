@@ -29,9 +29,9 @@ namespace MahApps.Metro.Controls
             set { SetValue(IsOnProperty, value); }
         }
 
-        protected override void OnChecked(RoutedEventArgs e) { base.OnChecked(e); IsOn = true; }
+        protected override void OnChecked(RoutedEventArgs e) { base.OnChecked(e); if (!IsOn) { IsOn = true; } }
 
-        protected override void OnUnchecked(RoutedEventArgs e) { base.OnUnchecked(e); IsOn = false; }
+        protected override void OnUnchecked(RoutedEventArgs e) { base.OnUnchecked(e); if (IsOn) { IsOn = false; } }
     }
 
     /// <summary>A text box for a number; Value follows the typed text and the text follows Value.</summary>
