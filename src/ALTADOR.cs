@@ -131,6 +131,8 @@ namespace PC_ALTADOR
                 {
                     try { text += read() ?? throw new ObjectDisposedException("link"); }
                     catch (TimeoutException) { continue; }
+                    // Windows reports a datagram that found no listener (a scale restarting) on the next receive.
+                    catch (SocketException e) when (e.SocketErrorCode == SocketError.ConnectionReset) { continue; }
                     catch (Exception) { return; }
                     int stx, etx;
                     while ((stx = text.IndexOf('\u0002')) >= 0 && (etx = text.IndexOf('\u0003', stx)) > 0)
