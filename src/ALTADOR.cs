@@ -281,6 +281,8 @@ namespace PC_ALTADOR
         /// <summary>Gross (10) tare (10) unit (2) status (2 hex) error (2 hex).</summary>
         private void OnWeight(string data, bool print)
         {
+            lastFrame = DateTime.Now;
+            ConnectState = false;
             string gross = data.Substring(0, 10).Trim();
             int status = Convert.ToInt32(data.Substring(22, 2), 16);
             error_status = Convert.ToInt32(data.Substring(24, 2), 16);
@@ -299,8 +301,6 @@ namespace PC_ALTADOR
             Notify("W_Brut", "W_Tare", "W_Net", "W_Display", "error_status", "W_Flag_Stability", "W_Flag_Zero", "W_Flag_Tare",
                 "W_Flag_ManualTare", "W_Flag_NetoDisp", "W_Flag_HighRes");
 
-            lastFrame = DateTime.Now;
-            ConnectState = false;
             if (silent)
             {
                 silent = false;

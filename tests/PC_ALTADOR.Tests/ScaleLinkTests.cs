@@ -106,10 +106,10 @@ namespace PC_ALTADOR.Tests
             standIn.Tare = 2;
             standIn.SetLoad(12.5);
 
-            Assert.True(WaitFor(() => scale.W_Brut == 12.5 && scale.W_Flag_Stability));
+            Assert.True(WaitFor(() => scale.W_Display == "10.500 kg" && scale.W_Flag_Stability));
+            Assert.Equal(12.5, scale.W_Brut);
             Assert.Equal(2, scale.W_Tare);
             Assert.Equal(10.5, scale.W_Net);
-            Assert.Equal("10.500 kg", scale.W_Display);
             Assert.True(scale.W_Flag_Tare && scale.W_Flag_NetoDisp);
             Assert.False(scale.W_Flag_Zero || scale.W_Flag_ManualTare || scale.W_Flag_HighRes);
             Assert.Equal(0, scale.error_status);
@@ -118,8 +118,8 @@ namespace PC_ALTADOR.Tests
             standIn.Tare = 0;
             standIn.HighResolution = true;
             standIn.SetLoad(0);
-            Assert.True(WaitFor(() => scale.W_Flag_Zero && scale.W_Flag_HighRes));
-            Assert.Equal("0.0000 kg", scale.W_Display);
+            Assert.True(WaitFor(() => scale.W_Display == "0.0000 kg"));
+            Assert.True(scale.W_Flag_Zero && scale.W_Flag_HighRes);
         }
 
         [Fact]
@@ -215,8 +215,8 @@ namespace PC_ALTADOR.Tests
         {
             Connect();
             standIn.Error = 0x12;
-            Assert.True(WaitFor(() => scale.error_status == 0x12));
-            Assert.Equal("Error 12", scale.W_Display);
+            Assert.True(WaitFor(() => scale.W_Display == "Error 12"));
+            Assert.Equal(0x12, scale.error_status);
         }
 
         [Fact]
