@@ -151,11 +151,13 @@ namespace PC_ALTADOR {
                 ProgramHash = ExecutingHash.GetFileHash();
                 LockUserSettings = true;
                 DataContext = this;
-                if (!string.IsNullOrEmpty(AutoCom) || !string.IsNullOrEmpty(AutoIP))
+                if (SavedConnection)
                 {
                     Loaded += (s, e) => Connect_Click(this, e);
                 }
             }
+
+            private bool SavedConnection => !string.IsNullOrEmpty(AutoCom) || !string.IsNullOrEmpty(AutoIP);
 
             public double Count_W
             {
@@ -594,7 +596,6 @@ namespace PC_ALTADOR {
                 foreach (ALTADOR S in AvailableXTREMS) { S.Dispose(); }
                 AvailableXTREMS.Clear();
                 AltadorList.ItemsSource = null;
-                bool saved = !string.IsNullOrEmpty(AutoCom) || !string.IsNullOrEmpty(AutoIP);
                 if (!string.IsNullOrEmpty(AutoCom))
                 {
                     AvailableXTREMS.Add(new ALTADOR(AutoCom, AutoBaudRate));
@@ -625,7 +626,7 @@ namespace PC_ALTADOR {
                 // A copy, so that clearing AvailableXTREMS on selection leaves the list view alone.
                 AltadorList.ItemsSource = AvailableXTREMS.ToList();
                 AltadorList.Visibility = Visibility.Visible;
-                if (saved) { AltadorList.SelectedIndex = 0; }
+                if (SavedConnection) { AltadorList.SelectedIndex = 0; }
             }
 
             private void ShowOrHide(UIElement element)
