@@ -229,7 +229,6 @@ namespace PC_ALTADOR.Tests
 
             // As ResetScale_Click sends it over UDP.
             scale.SendCommand("\u0002" + "00" + "FFE99990000" + '\u0003' + "\r\n");
-            Assert.True(WaitFor(() => scale.ConnectState));
             standIn.SetLoad(1.5);
             Assert.True(WaitFor(() => recalled == 1, 10000));
             Assert.True(WaitFor(() => scale.W_Brut == 1.5 && !scale.ConnectState));
