@@ -45,13 +45,13 @@ namespace PC_ALTADOR
         {
             this.mainWindow= mainWindow;
 
-            // Any failure while loading the CSV files is swallowed. The window then opens with
-            // empty or partial lists, and countries or Scale_Model may stay null.
+            // A missing or malformed CSV file leaves its list empty, so the handlers below are
+            // still attached and GeoAdjust_ContentRendered reports a missing file.
             try
             {
                 InitializeComponent();
 
-                countries = ReadCountriesCSV(AppPath+"\\Country").ToList();
+                countries = ReadCountriesCSV(AppPath+"\\Country")?.ToList() ?? new List<Country>();
 
                 comboCountry.Items.Clear();
                 foreach (Country item in countries)
@@ -59,12 +59,12 @@ namespace PC_ALTADOR
                     comboCountry.Items.Add(item.CountryName);
                 }
 
-                Scale_Model= mainWindow.ReadCSV(AppPath + "\\ALTADOR scale models.csv").ToList();
+                Scale_Model= mainWindow.ReadCSV(AppPath + "\\ALTADOR scale models.csv")?.ToList() ?? new List<PlatformModel>();
                 comboModel.Items.Clear();
                 // Drops the first entry before filling the combo, so combo index i maps to
                 // Scale_Model[i]. ComboModel_SelectionChanged depends on this match. An empty list
-                // throws here, and the catch below swallows it.
-                Scale_Model.Remove(Scale_Model[0]);
+                // stays empty.
+                Scale_Model.Remove(Scale_Model.FirstOrDefault());
                 foreach (var item in Scale_Model)
                 {
                     comboModel.Items.Add(item.SAPCode + " " + item.ModelName);
@@ -133,7 +133,7 @@ namespace PC_ALTADOR
             // The whole model file is read again on each focus loss. Unlike the constructor's
             // list, its first entry is not removed. The match is exact against the upper-cased SAP
             // code.
-            var search = mainWindow.ReadCSV(AppPath + "\\ALTADOR scale models").ToList().Find(x => x.SAPCode == txtSAPCode.Text.ToUpper());
+            var search = mainWindow.ReadCSV(AppPath + "\\ALTADOR scale models")?.ToList().Find(x => x.SAPCode == txtSAPCode.Text.ToUpper());
             if (search==null)
             {
                 txtSAPCode.Text = "";
@@ -154,7 +154,7 @@ namespace PC_ALTADOR
             {
                 // A SAP code ending in "M" switches the button caption to the DC report. Any other
                 // code, or an empty one, shows the geo label caption.
-                if (txtSAPCode.Text.Substring(txtSAPCode.Text.ToUpper().Length - 1, 1) == "M")
+                if (txtSAPCode.Text.ToUpper().Substring(txtSAPCode.Text.Length - 1, 1) == "M")
                 {
                     DC_Report.Content = "PRINT DC REPORT";
                 }
@@ -508,7 +508,7 @@ namespace PC_ALTADOR
             }
             // When the SAP code is not found, the raw code is written and the model name field is
             // left empty, so the column count stays the same.
-            model1 = mainWindow.ReadCSV(AppPath + "\\ALTADOR scale models").ToList().Find(x => x.SAPCode == model);
+            model1 = mainWindow.ReadCSV(AppPath + "\\ALTADOR scale models")?.ToList().Find(x => x.SAPCode == model);
             using (StreamWriter w = File.AppendText(mainWindow.FactoryLogFilePath))
             {
                 w.Write(DateTime.Now.ToString() + ";");
@@ -574,9 +574,8 @@ namespace PC_ALTADOR
         }
 
         /// <summary>
-        /// A missing file makes this return null, and ToList in the constructor then throws. Field
-        /// errors from Split only show up when the lazy Select is listed, which happens outside
-        /// this try. Each line needs at least three ';' fields.
+        /// A missing file, or a line with fewer than three ';' fields, makes this return null. The
+        /// list is built inside the try, so a short line ends in the catch.
         /// </summary>
         private IEnumerable<Country> ReadCountriesCSV(string fileName)
         {
@@ -587,7 +586,7 @@ namespace PC_ALTADOR
                      {
                          var newrow = line.Split(';');
                          return new Country(newrow[0], newrow[1], newrow[2]);
-                     });
+                     }).ToList();
             }
             catch 
             {

@@ -234,7 +234,7 @@ namespace PC_ALTADOR
 
                 if (inputWeihgt == null) { return; } //Dialog cancel
 
-            } while (!(Double.TryParse(inputWeihgt, out calWeight)));
+            } while (!(Double.TryParse(inputWeihgt, out calWeight)) || calWeight == 0);
 
             // The span is computed between this command and the closing one at the end of the
             // method, so every parameter change falls inside that bracketed sequence.
@@ -286,7 +286,7 @@ namespace PC_ALTADOR
                 }
                 Connect_Click(this, e);
             }
-            catch { }
+            catch (Exception ex) { ShowMessage("Error restoring factory settings:", ex.Message); }
         }
 
         private void RestoreAdjust_Click(object sender, RoutedEventArgs e)
@@ -302,7 +302,8 @@ namespace PC_ALTADOR
 
                 // The file is read by position: line N holds field N after the ';' in the order
                 // SaveAdjust_Click writes it. A missing line, bad number or out-of-range code ends
-                // up in the catch, and any fields set before the failure keep their new values.
+                // up in the catch, which closes the adjustment session; any fields set before the
+                // failure keep their new values.
                 string[] s = File.ReadAllLines(fileName);
                 string[] ss;
 
@@ -360,7 +361,11 @@ namespace PC_ALTADOR
                 ShowMessage("Calibration settings restored from file:", fileName);
 
             }
-            catch { ShowMessage("Error reading file:", fileName); }
+            catch
+            {
+                Scale.SendCommand("\u0002" + "00" + "FFE10110000" + '\u0003' + "\r\n");
+                ShowMessage("Error reading file:", fileName);
+            }
         }
 
         private void SaveAdjust_Click(object sender, RoutedEventArgs e)
@@ -498,9 +503,7 @@ namespace PC_ALTADOR
         private void ComboRange_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             int rm1 = Scale.RangeModeCode;
-            // The guard checks comboUnit, not comboRange, so a cleared range selection still
-            // reaches the next line.
-            if (comboUnit.SelectedIndex < 0) { return; }
+            if (comboRange.SelectedIndex < 0) { return; }
             Scale.RangeModeCode = comboRange.SelectedIndex;
             if (Scale.RangeModeCode == rm1)
             {
@@ -610,9 +613,8 @@ namespace PC_ALTADOR
             double calWeight;
             if (Double.TryParse(inputWeihgt, out calWeight))
             {
-                // Point 2 must read above Lin01, the corrected value of point 1, not above its raw
-                // reading.
-                if (calWeight > 0 && Scale.W_Brut > Scale.Lin01)
+                // Point 2 must read above Lin00, the raw reading of point 1.
+                if (calWeight > 0 && Scale.W_Brut > Scale.Lin00)
                 {
                     Scale.Lin10 = Scale.W_Brut;
                     Scale.Lin11 = calWeight;
@@ -669,8 +671,8 @@ namespace PC_ALTADOR
             double calWeight;
             if (Double.TryParse(inputWeihgt, out calWeight))
             {
-                // Point 3 is compared against Lin11, the corrected value of point 2.
-                if (calWeight > 0 && Scale.W_Brut > Scale.Lin11)
+                // Point 3 is compared against Lin10, the raw reading of point 2.
+                if (calWeight > 0 && Scale.W_Brut > Scale.Lin10)
                 {
                     Scale.Lin20 = Scale.W_Brut;
                     Scale.Lin21 = calWeight;

@@ -498,18 +498,19 @@ namespace PC_ALTADOR
             else
             {   //**************************   unlock user locked items
                 // The user PIN unlocks user settings only. The factory PIN unlocks both levels.
+                // Both are application settings, so each installation can set its own.
                 // Any other input, including a cancelled dialog returning null, leaves both locks
                 // unchanged without a message.
                 var result = await this.ShowInputAsync("ENTER PIN TO UNLOCK SCALE SETTINGS", "PIN");
-                if (result == "1009")
+                if (result == Properties.Settings.Default.UserPin)
                 {
-                    LockUserSettings = false;       // pin 1009, unlock only non factory settings
-                    LockFactorySettings = true;     // pin 1009 , don't unlock any calibration setting
+                    LockUserSettings = false;       // user pin, unlock only non factory settings
+                    LockFactorySettings = true;     // user pin, don't unlock any calibration setting
                 }
-                if (result == "1302")             // >>>>>>*********pin for managing factory settings
+                if (result == Properties.Settings.Default.FactoryPin)             // >>>>>>*********pin for managing factory settings
                 {
                     LockUserSettings = false;
-                    LockFactorySettings = false;     // pin 1302 , unlock calibration settings
+                    LockFactorySettings = false;     // factory pin, unlock calibration settings
                 }
             }
         }
@@ -1023,12 +1024,12 @@ namespace PC_ALTADOR
             try
             {
                 // The extension is always forced to .csv. Every line, the header included, becomes
-                // a PlatformModel, and each line needs at least 16 ';'-separated fields or
-                // indexing throws.
+                // a PlatformModel, and each line needs at least 16 ';'-separated fields. The list
+                // is built here, so a short line ends in the catch below.
                 return (from line in File.ReadAllLines(Path.ChangeExtension(fileName, ".csv"))
                         let columns = line.Split(';')
                         select new PlatformModel(columns[0], columns[1], columns[2], columns[3], columns[4], columns[5], columns[6], columns[7], columns[8], columns[9],
-                        columns[10], columns[11], columns[12], columns[13], columns[14], columns[15]));
+                        columns[10], columns[11], columns[12], columns[13], columns[14], columns[15])).ToList();
             }
             catch 
             {

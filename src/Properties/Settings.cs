@@ -4,7 +4,8 @@ namespace PC_ALTADOR.Properties
 {
     /// <summary>
     /// The program's saved settings, kept per user; each default is that of the window's field.
-    /// ExploreIP is the address that Connect explores for scales on the network.
+    /// ExploreIP is the address that Connect explores for scales on the network. UserPin and
+    /// FactoryPin, the settings PINs, are set for each installation in the program's .config file.
     /// </summary>
     internal sealed class Settings : ApplicationSettingsBase
     {
@@ -176,6 +177,18 @@ namespace PC_ALTADOR.Properties
         {
             get { return (string)this["ExploreIP"]; }
             set { this["ExploreIP"] = value; }
+        }
+
+        [ApplicationScopedSetting, DefaultSettingValue(@"1009")]
+        public string UserPin
+        {
+            get { return (string)this["UserPin"]; }
+        }
+
+        [ApplicationScopedSetting, DefaultSettingValue(@"1302")]
+        public string FactoryPin
+        {
+            get { return (string)this["FactoryPin"]; }
         }
     }
 }
