@@ -213,7 +213,7 @@ namespace PC_ALTADOR
 
         private async void AdjustSpan_Click(object sender, RoutedEventArgs e)
         {
-            string inputWeihgt = "";
+            string inputWeight = "";
             double calWeight;
             string ret;
             bool sw_warning = false;
@@ -225,16 +225,16 @@ namespace PC_ALTADOR
             {
                 if (sw_warning == false)
                 {
-                    inputWeihgt = await this.ShowInputAsync("Enter the calibration weight value:", "Weight");
+                    inputWeight = await this.ShowInputAsync("Enter the calibration weight value:", "Weight");
                 }
                 else
                 {
-                    inputWeihgt = await this.ShowInputAsync("WARNING: Linearity correction is ON.\r\n\r\nEnter the calibration weight value:", "Weight");
+                    inputWeight = await this.ShowInputAsync("WARNING: Linearity correction is ON.\r\n\r\nEnter the calibration weight value:", "Weight");
                 }
 
-                if (inputWeihgt == null) { return; } //Dialog cancel
+                if (inputWeight == null) { return; } //Dialog cancel
 
-            } while (!(Double.TryParse(inputWeihgt, out calWeight)) || calWeight == 0);
+            } while (!(Double.TryParse(inputWeight, out calWeight)) || calWeight == 0);
 
             // The span is computed between this command and the closing one at the end of the
             // method, so every parameter change falls inside that bracketed sequence.
@@ -538,7 +538,7 @@ namespace PC_ALTADOR
 
         private async void Lin0_Click(object sender, RoutedEventArgs e)
         {
-            string inputWeihgt = "";
+            string inputWeight = "";
             string old_lin = Scale.Sw_Lin;
 
             // Correction is switched off while the raw weight is captured, so the point is
@@ -546,11 +546,11 @@ namespace PC_ALTADOR
             // back.
             Scale.Sw_Lin = "0";
 
-            inputWeihgt = await this.ShowInputAsync("Enter the corrected value:", "POINT 1");
-            if (inputWeihgt == null) { Scale.Sw_Lin = old_lin; return; } //Dialog cancel
+            inputWeight = await this.ShowInputAsync("Enter the corrected value:", "POINT 1");
+            if (inputWeight == null) { Scale.Sw_Lin = old_lin; return; } //Dialog cancel
 
             double calWeight;
-            if (Double.TryParse(inputWeihgt, out calWeight))
+            if (Double.TryParse(inputWeight, out calWeight))
             {
                 if (calWeight > 0)
                 {
@@ -602,16 +602,16 @@ namespace PC_ALTADOR
 
         private async void Lin1_Click(object sender, RoutedEventArgs e)
         {
-            string inputWeihgt = "";
+            string inputWeight = "";
             string old_lin = Scale.Sw_Lin;
 
             Scale.Sw_Lin = "0";
 
-            inputWeihgt = await this.ShowInputAsync("Enter the corrected value:", "POINT 2");
-            if (inputWeihgt == null) { Scale.Sw_Lin = old_lin; return; } //Dialog cancel
+            inputWeight = await this.ShowInputAsync("Enter the corrected value:", "POINT 2");
+            if (inputWeight == null) { Scale.Sw_Lin = old_lin; return; } //Dialog cancel
 
             double calWeight;
-            if (Double.TryParse(inputWeihgt, out calWeight))
+            if (Double.TryParse(inputWeight, out calWeight))
             {
                 // Point 2 must read above Lin00, the raw reading of point 1.
                 if (calWeight > 0 && Scale.W_Brut > Scale.Lin00)
@@ -660,16 +660,16 @@ namespace PC_ALTADOR
 
         private async void Lin2_Click(object sender, RoutedEventArgs e)
         {
-            string inputWeihgt = "";
+            string inputWeight = "";
             string old_lin = Scale.Sw_Lin;
 
             Scale.Sw_Lin = "0";
 
-            inputWeihgt = await this.ShowInputAsync("Enter the corrected value:", "POINT 3");
-            if (inputWeihgt == null) { Scale.Sw_Lin = old_lin; return; } //Dialog cancel
+            inputWeight = await this.ShowInputAsync("Enter the corrected value:", "POINT 3");
+            if (inputWeight == null) { Scale.Sw_Lin = old_lin; return; } //Dialog cancel
 
             double calWeight;
-            if (Double.TryParse(inputWeihgt, out calWeight))
+            if (Double.TryParse(inputWeight, out calWeight))
             {
                 // Point 3 is compared against Lin10, the raw reading of point 2.
                 if (calWeight > 0 && Scale.W_Brut > Scale.Lin10)

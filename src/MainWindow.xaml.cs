@@ -642,7 +642,7 @@ namespace PC_ALTADOR {
 
             private void Help_Click(object sender, RoutedEventArgs e) { MetroPopUpAbout.IsOpen = true; }
 
-            private void AbouPopUpClose_Click(object sender, RoutedEventArgs e) { MetroPopUpAbout.IsOpen = false; }
+            private void AboutPopUpClose_Click(object sender, RoutedEventArgs e) { MetroPopUpAbout.IsOpen = false; }
 
             private void ResetTotal_Click(object sender, RoutedEventArgs e)
             {
