@@ -196,8 +196,8 @@ namespace PC_ALTADOR
                         {
                             RowMessage = row;
                             string[] logStr = RowMessage.Split(';');
-                            DateTime DateTimeDateMain = new DateTime();
-                            if ((DateTime.TryParse(logStr[1], out DateTimeDateMain)) && (Convert.ToDateTime(referenceDate) < Convert.ToDateTime(logStr[1])))
+                            DateTime rowDate = new DateTime();
+                            if ((DateTime.TryParse(logStr[1], out rowDate)) && (Convert.ToDateTime(referenceDate) < Convert.ToDateTime(logStr[1])))
                             {
                                 if (cancel_DC)
                                 {
@@ -221,8 +221,8 @@ namespace PC_ALTADOR
                             {
                                 RowMessage = row;
                                 string[] logStr = RowMessage.Split(';');
-                                DateTime DateTimeDateMain = new DateTime();
-                                if ((DateTime.TryParse(logStr[0], out DateTimeDateMain)) && (Convert.ToDateTime(referenceDate) < Convert.ToDateTime(logStr[0])))
+                                DateTime rowDate = new DateTime();
+                                if ((DateTime.TryParse(logStr[0], out rowDate)) && (Convert.ToDateTime(referenceDate) < Convert.ToDateTime(logStr[0])))
                                 {
                                     found = true;
                                     break;
@@ -347,10 +347,10 @@ namespace PC_ALTADOR
                 return;
             }
             int code_len = Convert.ToInt16(country.CodeLen);
-            string pstlcd = txtPostalCode.Text.ToUpper();
+            string postalKey = txtPostalCode.Text.ToUpper();
             // Fewer than three characters cannot give a three-character prefix, so the GEO fields
             // are cleared and left open for manual entry.
-            if (pstlcd.Length < 3)
+            if (postalKey.Length < 3)
             {
                 lblGEO.Content = "";
                 geoCode = "";
@@ -366,16 +366,16 @@ namespace PC_ALTADOR
             // with its spaces removed, so "811 01" becomes "SK81101".
             if ((country.CountryCode == "SK") || (country.CountryCode == "CZ"))
             {
-                pstlcd = pstlcd.Replace(" ", "");
-                pstlcd = country.CountryCode + pstlcd;
+                postalKey = postalKey.Replace(" ", "");
+                postalKey = country.CountryCode + postalKey;
             }
             else
             {
                 if (country.CountryCode == "GB")
                 {
-                    pstlcd = pstlcd.Replace(" ", "0");
-                    pstlcd = (country.CountryCode + pstlcd.Substring(0, 3));
-                    string pstlcd2 = "";
+                    postalKey = postalKey.Replace(" ", "0");
+                    postalKey = (country.CountryCode + postalKey.Substring(0, 3));
+                    string postalLetters = "";
                     // For GB only characters above '9' are kept, which means the letters. The
                     // result is left-padded to three with '0'. "M1 1AE" gives "GBMAE" and "E1"
                     // gives "GB00E". Longer letter runs are not cut, because {0,3} only pads.
@@ -383,12 +383,12 @@ namespace PC_ALTADOR
                     {
                         if (Convert.ToChar(txtPostalCode.Text.Substring(i, 1)) > '9')
                         {
-                            pstlcd2 = pstlcd2 + txtPostalCode.Text.Substring(i, 1).ToUpper();
+                            postalLetters = postalLetters + txtPostalCode.Text.Substring(i, 1).ToUpper();
                         }
                     }
-                    pstlcd2 = String.Format("{0,3}", pstlcd2);
-                    pstlcd2 = pstlcd2.Replace(" ", "0");
-                    pstlcd = country.CountryCode + pstlcd2;
+                    postalLetters = String.Format("{0,3}", postalLetters);
+                    postalLetters = postalLetters.Replace(" ", "0");
+                    postalKey = country.CountryCode + postalLetters;
                 }
                 else
                 {
@@ -397,25 +397,25 @@ namespace PC_ALTADOR
                     // key is the country code plus "010".
                     if (code_len < 5)
                     {
-                        pstlcd = String.Format("{0,5}", pstlcd);
+                        postalKey = String.Format("{0,5}", postalKey);
                     }
                     else
                     {
-                        pstlcd = String.Format("{0,6}", pstlcd);
+                        postalKey = String.Format("{0,6}", postalKey);
                     }
-                    pstlcd = pstlcd.Replace(" ", "0");
-                    pstlcd = (country.CountryCode + pstlcd.Substring(0, 3));
+                    postalKey = postalKey.Replace(" ", "0");
+                    postalKey = (country.CountryCode + postalKey.Substring(0, 3));
                 }
             }
             // The first matching row wins and returns. Every non-matching row clears the fields
             // again, so when nothing matches, geo code and g stay empty and editable. Each row
             // must have at least 14 ';' fields, or indexing throws.
-            var pClist = File.ReadLines(csvDownPath, Encoding.UTF7);
-            foreach (string pC in pClist)
+            var rows = File.ReadLines(csvDownPath, Encoding.UTF7);
+            foreach (string row in rows)
             {
-                var newrow = pC.Split(';');
+                var newrow = row.Split(';');
                 PstlCode pc = new PstlCode(newrow[0], newrow[1], newrow[2], newrow[3], newrow[4], newrow[5], newrow[6], newrow[7], newrow[8], newrow[9], newrow[10], newrow[11],newrow[12],newrow[13]);
-                if (pstlcd == newrow[2])
+                if (postalKey == newrow[2])
                 {
                     // Column 10 is the geo code, column 9 is g, and column 3 is the area text
                     // shown under them.
@@ -501,23 +501,23 @@ namespace PC_ALTADOR
         }
         private void AppendNewFactoryRecord(string model)
         {
-            PlatformModel model1 = null;
+            PlatformModel platformModel = null;
             if (!File.Exists(mainWindow.FactoryLogFilePath))
             {
                 CreateLog(mainWindow.FactoryLogFilePath);
             }
             // When the SAP code is not found, the raw code is written and the model name field is
             // left empty, so the column count stays the same.
-            model1 = mainWindow.ReadCSV(AppPath + "\\ALTADOR scale models")?.ToList().Find(x => x.SAPCode == model);
+            platformModel = mainWindow.ReadCSV(AppPath + "\\ALTADOR scale models")?.ToList().Find(x => x.SAPCode == model);
             using (StreamWriter w = File.AppendText(mainWindow.FactoryLogFilePath))
             {
                 w.Write(DateTime.Now.ToString() + ";");
                 w.Write(Environment.MachineName + ";");
                 w.Write(Environment.UserName + ";");
-                if (model1 != null)
+                if (platformModel != null)
                 {
-                    w.Write(model1.SAPCode + ";");
-                    w.Write(model1.ModelName + ";");
+                    w.Write(platformModel.SAPCode + ";");
+                    w.Write(platformModel.ModelName + ";");
                 }
                 else
                 {

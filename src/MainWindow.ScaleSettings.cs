@@ -55,7 +55,7 @@ namespace PC_ALTADOR
 
             AvailableXTREMS.Clear();
             // Resets the progress counter that Scale_ConnectProgress reports against.
-            pr = 0;
+            progressCount = 0;
             this.Scale.ConnectProgress += new EventHandler(this.Scale_ConnectProgress);
 
 

@@ -1151,8 +1151,8 @@ namespace PC_ALTADOR
 
                 // This is a one-shot System.Timers.Timer (AutoReset false). Its Elapsed handler
                 // runs on a thread-pool thread, not the UI thread.
-                Timer tmc = new Timer() { AutoReset = false };
-                tmc.Elapsed += Tmc_Elapsed;
+                Timer logButtonTimer = new Timer() { AutoReset = false };
+                logButtonTimer.Elapsed += LogButtonTimer_Elapsed;
 
                 // A manual weighing beeps, counts, adds the net weight to the total and shows the
                 // count on the log button for 2 s. A data-logger tick only flashes the button for
@@ -1177,14 +1177,14 @@ namespace PC_ALTADOR
                         TextAlignment = System.Windows.TextAlignment.Center
                     };
                     ViewLogButton.Content = Count_W_Lbl;
-                    tmc.Interval = 2000;
-                    tmc.Enabled = true;
+                    logButtonTimer.Interval = 2000;
+                    logButtonTimer.Enabled = true;
                 }
                 else
                 {
                     ViewLogButton.Background = Brushes.AliceBlue;
-                    tmc.Interval = 100;
-                    tmc.Enabled = true;
+                    logButtonTimer.Interval = 100;
+                    logButtonTimer.Enabled = true;
                 }
                 // 0 means the record was logged. 1 means any exception in building, listing or
                 // writing it. The caller gets no detail about which step failed.

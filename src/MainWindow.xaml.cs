@@ -36,7 +36,7 @@ namespace PC_ALTADOR {
         //Variables
         #region Variables
             public UdpClient _listener;
-            public int pr;
+            public int progressCount;
             private bool lockusersettings = false;              
             private bool lockfactorysettings = false;           
             private string dC_Path;                             
@@ -553,7 +553,7 @@ namespace PC_ALTADOR {
             /// <summary>
             /// Puts the log button back as the view shows it once a record has been shown on it.
             /// </summary>
-            private void Tmc_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
+            private void LogButtonTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
             {
                 ((System.Timers.Timer)sender).Dispose();
                 Dispatcher.Invoke(() =>
@@ -565,8 +565,8 @@ namespace PC_ALTADOR {
 
             private void Scale_ConnectProgress(object sender, EventArgs e)
             {
-                pr++;
-                Dispatcher.Invoke(() => Progress_count.Text = pr.ToString());
+                progressCount++;
+                Dispatcher.Invoke(() => Progress_count.Text = progressCount.ToString());
             }
 
             /// <summary>
