@@ -176,8 +176,6 @@ namespace PC_ALTADOR
             if (mainWindow.Scale.SerialNumber > 0)
             {
 
-                string RowMessage;
-
                 string[] logStrAll;
                 logStrAll = File.Exists(mainWindow.FactoryLogFilePath) ? File.ReadAllLines(mainWindow.FactoryLogFilePath) : new string[0];
                 string referenceDate = (MainWindow.version >= 2.35) ? "2024-04-27" : MainWindow.month + "-" + MainWindow.day + "-" + MainWindow.year;
@@ -189,13 +187,12 @@ namespace PC_ALTADOR
                     var rowSN = logStrAll.Where(s => s.Contains(mainWindow.Scale.SerialNumber.ToString("0000000000"))).ToList();
                     // found is already true when any row holds the serial. The date loops below
                     // can only set it true again and never clear it.
-                    found = rowSN.Any() ? true : false;
+                    found = rowSN.Any();
                     if (found)
                     {
                         foreach (var row in rowSN)
                         {
-                            RowMessage = row;
-                            string[] logStr = RowMessage.Split(';');
+                            string[] logStr = row.Split(';');
                             DateTime rowDate = new DateTime();
                             if ((DateTime.TryParse(logStr[1], out rowDate)) && (Convert.ToDateTime(referenceDate) < Convert.ToDateTime(logStr[1])))
                             {
@@ -212,15 +209,14 @@ namespace PC_ALTADOR
                 else
                 {
                     var rowSN = logStrAll.Where(s => s.Contains(mainWindow.Scale.SerialNumber.ToString("0000000000"))).ToList();
-                    found = rowSN.Any() ? true : false;
+                    found = rowSN.Any();
                     if (found)
                     {
                         foreach (var row in logStrAll)
                         {
                             if (row.Contains(mainWindow.Scale.SerialNumber.ToString("0000000000")))
                             {
-                                RowMessage = row;
-                                string[] logStr = RowMessage.Split(';');
+                                string[] logStr = row.Split(';');
                                 DateTime rowDate = new DateTime();
                                 if ((DateTime.TryParse(logStr[0], out rowDate)) && (Convert.ToDateTime(referenceDate) < Convert.ToDateTime(logStr[0])))
                                 {
@@ -256,13 +252,11 @@ namespace PC_ALTADOR
             }
             // Resets the cancel flag so a press of CANCEL only affects the next duplicate check.
             cancel_DC = false;
-            string fileLabel = "";
             // DCLabel.csv is rewritten before APLabelGrid is shown, and the grid reads that same
             // path.
             CreateDCLabel($"{AppPath}\\DCLabel.csv");
             APLabelGrid CrylicLabel = new APLabelGrid(mainWindow, this);
-            fileLabel = $@"{AppPath}\DCLabel.csv";
-            CrylicLabel.Show(fileLabel);
+            CrylicLabel.Show($@"{AppPath}\DCLabel.csv");
             // The factory record lets the duplicate check above find this instrument next time.
             AppendNewFactoryRecord(txtSAPCode.Text);
         }

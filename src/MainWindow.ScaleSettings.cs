@@ -10,7 +10,7 @@ using System.Windows.Input;
 
 namespace PC_ALTADOR
 {
-    public partial class MainWindow : MahApps.Metro.Controls.MetroWindow, INotifyPropertyChanged, System.Windows.Markup.IComponentConnector
+    public partial class MainWindow : MahApps.Metro.Controls.MetroWindow, INotifyPropertyChanged
     {
         public bool LockUserSettings
         {
@@ -251,7 +251,7 @@ namespace PC_ALTADOR
                 // Slope is ADC counts per display unit: the count rise over zero divided by the
                 // weight scaled by the decimal places. Example: 2 decimals, a 10.00 weight gives
                 // 1000 units; AdcCts 150000 over zero 50000 gives 100 counts per unit.
-                Scale.SlopeFactor = ((double)(Scale.AdcCts - zeroRead) / (calWeight * Math.Pow(10, Scale.DecimalPlaces)));
+                Scale.SlopeFactor = (Scale.AdcCts - zeroRead) / (calWeight * Math.Pow(10, Scale.DecimalPlaces));
                 // Stored as a whole number of display units, so 10.00 with 2 decimals is kept as
                 // 1000.
                 Scale.Cal_Weight = (long)(calWeight * Math.Pow(10, Scale.DecimalPlaces));
@@ -427,7 +427,7 @@ namespace PC_ALTADOR
 
             // Initial zero as a fraction of full ADC range. Example: 20000 counts over MaxCounts
             // 1000000 is 0.02, which passes the lower limit of 0.01.
-            double iz = (double)Scale.InitZero / Convert.ToDouble(Scale.MaxCounts);
+            double iz = (double)Scale.InitZero / Scale.MaxCounts;
             if (iz < 0.01) { ShowMessage("!!!", "Initial zero A/D converter counts are too low. Check load cells signal."); return; }
             // The upper limit applies only while CurMax is below 6. The warnings come after the
             // new zero has already been written, so they do not undo it.

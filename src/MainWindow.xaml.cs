@@ -95,7 +95,7 @@ namespace PC_ALTADOR {
         //Altador USB list
             public List<ALTADOR> AvailableXTREMS { get; set; }
         //Window to manage GeoAdjust  
-            private Window GeoAdj;
+            private GeoAdjust GeoAdj;
         //Scale behind Scale, the division values of comboEsc and comboEsc2 in their order, the weighing list
             private ALTADOR scale;
             private readonly int[] esc = { 1, 2, 5, 10, 20, 50 };
@@ -659,7 +659,7 @@ namespace PC_ALTADOR {
             private void PrintAdjLabel_Click(object sender, RoutedEventArgs e)
             {
                 if (GeoAdj == null) { GeoAdj = new GeoAdjust(this) { Owner = this }; }
-                ((GeoAdjust)GeoAdj).PrintAdjustLabel();
+                GeoAdj.PrintAdjustLabel();
             }
 
         private void DataLoggerTimer_Tick(object sender, EventArgs e)
