@@ -13,8 +13,8 @@ using StandIn = AltadorStandIn.Scale;
 namespace PC_ALTADOR.Tests
 {
     /// <summary>
-    /// The jobs that run through ALTADOR, against the scale stand-in on 127.0.0.1, joined as
-    /// MainWindow joins them: Connect explores, choosing a scale disposes it and opens its link
+    /// The scale link through ALTADOR, against the scale stand-in on 127.0.0.1, used as
+    /// MainWindow uses it: Connect explores, choosing a scale disposes it and opens its link
     /// again, then GetScaleDef and Init_Scale.
     /// </summary>
     public class ScaleLinkTests : IDisposable
@@ -247,7 +247,7 @@ namespace PC_ALTADOR.Tests
             Assert.True(standIn.Adjusting);
             long zero = Convert.ToInt64(scale.Get_Param(274, 5));
             scale.InitZero = zero;
-            scale.SlopeFactor = (double)(scale.AdcCts - zero) / (10 * Math.Pow(10, scale.DecimalPlaces));
+            scale.SlopeFactor = (scale.AdcCts - zero) / (10 * Math.Pow(10, scale.DecimalPlaces));
             scale.SendCommand("\u0002" + "00" + "FFE10110000" + '\u0003' + "\r\n");
 
             Assert.False(standIn.Adjusting);
