@@ -162,42 +162,42 @@ namespace PC_ALTADOR {
             public double Count_W
             {
                 get { return count_W; }
-                set { count_W = value; OnPropertyChanged("Count_W"); }
+                set { SetProperty(ref count_W, value); }
             }
             public double Total_W
             {
                 get { return total_W; }
-                set { total_W = value; OnPropertyChanged("Total_W"); }
+                set { SetProperty(ref total_W, value); }
             }
             public string Field_1
             {
                 get { return field_1; }
-                set { field_1 = value; OnPropertyChanged("Field_1"); }
+                set { SetProperty(ref field_1, value); }
             }
             public string Field_2
             {
                 get { return field_2; }
-                set { field_2 = value; OnPropertyChanged("Field_2"); }
+                set { SetProperty(ref field_2, value); }
             }
             public string Field_3
             {
                 get { return field_3; }
-                set { field_3 = value; OnPropertyChanged("Field_3"); }
+                set { SetProperty(ref field_3, value); }
             }
             public string Field_1_Lbl
             {
                 get { return field_1_Lbl; }
-                set { field_1_Lbl = value; OnPropertyChanged("Field_1_Lbl"); }
+                set { SetProperty(ref field_1_Lbl, value); }
             }
             public string Field_2_Lbl
             {
                 get { return field_2_Lbl; }
-                set { field_2_Lbl = value; OnPropertyChanged("Field_2_Lbl"); }
+                set { SetProperty(ref field_2_Lbl, value); }
             }
             public string Field_3_Lbl
             {
                 get { return field_3_Lbl; }
-                set { field_3_Lbl = value; OnPropertyChanged("Field_3_Lbl"); }
+                set { SetProperty(ref field_3_Lbl, value); }
             }
 
             protected void OnPropertyChanged(string propertyName)
